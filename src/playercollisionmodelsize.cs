@@ -95,7 +95,7 @@ public static class RepulseAgentsWalkEntityPatch
         typeof(EntityBehaviorRepulseAgents).GetField("pushVector", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     // For player-player pairs the push is computed from box overlap around the collision box centers, scaled by ModelSizeMultiplier.
-    public static bool Prefix(EntityBehaviorRepulseAgents __instance, Vintagestory.API.Common.Entities.Entity e, ref bool __result)
+    public static bool Prefix(EntityBehaviorRepulseAgents __instance, Entity e, ref bool __result)
     {
         // Only player-player pairs are replaced; returning true lets the original method run for
         // every other pair, so creatures keep their usual pushing.
